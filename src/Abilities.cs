@@ -2,6 +2,9 @@ using UnityEngine;
 
 namespace HideAndSeekMonster
 {
+    /// <summary>Special ability of a monster.</summary>
+    internal enum AbilityType { None, Laser, Shot, Sprint, Leap, Reveal, Throw, Shockwave }
+
     /// <summary>Per-monster ability assignment.</summary>
     internal static class Abilities
     {

@@ -15,6 +15,12 @@ using UnityEngine.InputSystem.Controls;
 
 namespace HideAndSeekMonster
 {
+    /// <summary>Phase of a round.</summary>
+    internal enum Phase { None, Hiding, Hunting }
+
+    /// <summary>How a round ended.</summary>
+    internal enum Winner { Seeker, Hiders, MonsterDied, Aborted }
+
     /// <summary>Round flow, monster, combat, test mode and all UI.</summary>
     public class HideAndSeekManager : MonoBehaviour, IOnEventCallback
     {

@@ -2,6 +2,9 @@ using System;
 
 namespace HideAndSeekMonster
 {
+    /// <summary>Language of the texts.</summary>
+    internal enum UiLanguage { English, Deutsch }
+
     /// <summary>Texts (German + English).</summary>
     internal static class L
     {

@@ -543,7 +543,7 @@ namespace HideAndSeekMonster
             float targetYaw = follow.eulerAngles.y;
             if (_isLocal)
             {
-                var view = GameRefs.ViewTransform();
+                var view = GameRefs.ViewTransform(_avatar);
                 if (view != null)
                 {
                     var f = view.forward;

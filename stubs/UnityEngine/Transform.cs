@@ -1,0 +1,108 @@
+// Stand-in for Unity's Transform: the hierarchy and local/world position, rotation and scale.
+using System.Collections.Generic;
+
+namespace UnityEngine
+{
+    public class Transform : Component
+    {
+        [System.NonSerialized] internal Transform parentT;
+        [System.NonSerialized] internal readonly List<Transform> children = new List<Transform>();
+        private Vector3 _localPosition;
+        private Quaternion _localRotation = Quaternion.identity;
+        private Vector3 _localScale = Vector3.one;
+
+        internal Transform() { }
+
+        public Vector3 localPosition { get => _localPosition; set => _localPosition = value; }
+        public Quaternion localRotation { get => _localRotation; set => _localRotation = value.Normalized(); }
+        public Vector3 localScale { get => _localScale; set => _localScale = value; }
+        public Vector3 localEulerAngles { get => _localRotation.eulerAngles; set => localRotation = Quaternion.Euler(value); }
+
+        // World position: parent.position + parent.rotation * (parent.lossyScale * localPosition).
+        public Vector3 position
+        {
+            get => parentT == null ? _localPosition : parentT.TransformPoint(_localPosition);
+            set => _localPosition = parentT == null ? value : parentT.InverseTransformPoint(value);
+        }
+
+        public Quaternion rotation
+        {
+            get => parentT == null ? _localRotation : parentT.rotation * _localRotation;
+            set => localRotation = parentT == null ? value : Quaternion.Inverse(parentT.rotation) * value;
+        }
+
+        public Vector3 eulerAngles { get => rotation.eulerAngles; set => rotation = Quaternion.Euler(value); }
+        public Vector3 lossyScale => parentT == null ? _localScale : Vector3.Scale(parentT.lossyScale, _localScale);
+        public Vector3 forward { get => rotation * Vector3.forward; set => rotation = Quaternion.LookRotation(value); }
+        public Vector3 right => rotation * Vector3.right;
+        public Vector3 up => rotation * Vector3.up;
+
+        // Rotates by Euler angles in local space.
+        public void Rotate(float xAngle, float yAngle, float zAngle) => localRotation = _localRotation * Quaternion.Euler(xAngle, yAngle, zAngle);
+
+        public void LookAt(Vector3 worldPosition) => rotation = Quaternion.LookRotation(worldPosition - position);
+
+        public Vector3 TransformPoint(Vector3 p) => position + rotation * Vector3.Scale(lossyScale, p);
+        public Vector3 TransformDirection(Vector3 d) => rotation * d;
+
+        public Vector3 InverseTransformPoint(Vector3 p)
+        {
+            var local = Quaternion.Inverse(rotation) * (p - position);
+            var s = lossyScale;
+            return new Vector3(Div(local.x, s.x), Div(local.y, s.y), Div(local.z, s.z));
+        }
+
+        private static float Div(float a, float b) => b == 0f ? 0f : a / b;
+
+        public Transform parent { get => parentT; set => SetParent(value, true); }
+        public Transform root { get { var t = this; while (t.parentT != null) t = t.parentT; return t; } }
+        public int childCount => children.Count;
+        public Transform GetChild(int index) => children[index];
+
+        // Finds a direct child by name; "a/b" walks down the path.
+        public Transform Find(string n)
+        {
+            var t = this;
+            foreach (var part in n.Split('/'))
+            {
+                Transform hit = null;
+                foreach (var c in t.children) if (c.name == part) { hit = c; break; }
+                if (hit == null) return null;
+                t = hit;
+            }
+            return t;
+        }
+
+        public bool IsChildOf(Transform p)
+        {
+            for (var t = this; t != null; t = t.parentT) if (ReferenceEquals(t, p)) return true;
+            return false;
+        }
+
+        public void SetParent(Transform p) => SetParent(p, true);
+
+        public void SetParent(Transform p, bool worldPositionStays)
+        {
+            if (ReferenceEquals(p, parentT) || destroyed) return;
+            Vector3 pos = position, scale = lossyScale;
+            Quaternion rot = rotation;
+            SetParentRaw(p);
+            if (worldPositionStays)
+            {
+                position = pos;
+                rotation = rot;
+                var ps = p == null ? Vector3.one : p.lossyScale;
+                _localScale = new Vector3(Div(scale.x, ps.x), Div(scale.y, ps.y), Div(scale.z, ps.z));
+            }
+            // Moving under an (in)active parent can wake or put to sleep the behaviours below.
+            Behaviour.SyncTree(gameObject);
+        }
+
+        internal void SetParentRaw(Transform p)
+        {
+            parentT?.children.Remove(this);
+            parentT = p;
+            p?.children.Add(this);
+        }
+    }
+}

@@ -91,11 +91,15 @@ while (true)
                 break;
             case "wait": waitUntil = Time.time + F(words[1]); break;
             case "screen":
-                string previous = "";
-                foreach (var drawn in GUI.LastPass)
+                var pass = GUI.LastPass;
+                for (int i = 0; i < pass.Count; i++)
                 {
-                    if (drawn.Kind == "slider" || drawn.Text == previous || string.IsNullOrWhiteSpace(drawn.Text)) continue;
-                    previous = drawn.Text;
+                    var drawn = pass[i];
+                    // A shadowed label is drawn twice, the shadow 2 px lower right first.
+                    bool shadow = i + 1 < pass.Count && pass[i + 1].Text == drawn.Text && Mathf.Approximately(pass[i + 1].Rect.x + 2f, drawn.Rect.x);
+                    if (drawn.Kind == "texture" && drawn.Rect.width >= Screen.width && drawn.Rect.height >= Screen.height)
+                        Console.WriteLine($"  (screen tinted {drawn.Color.r:0.00} {drawn.Color.g:0.00} {drawn.Color.b:0.00} {drawn.Color.a:0.00})");
+                    if (drawn.Kind == "slider" || drawn.Kind == "texture" || shadow || string.IsNullOrWhiteSpace(drawn.Text)) continue;
                     var text = drawn.Text.Replace("\n", "\n    ");
                     Console.WriteLine(drawn.Kind == "button" ? $"  [{text}]{(drawn.Enabled ? "" : " (disabled)")}" : "  " + text);
                 }

@@ -31,7 +31,8 @@ public static class LevelLoader
         Cursor.lockState = CursorLockMode.Locked;
         Cursor.visible = false;
 
-        if (_prefabs == null) _prefabs = BuildPrefabs();
+        // Built once; again only when the engine was reset and destroyed them.
+        if (_prefabs == null || _prefabs[0] == null) _prefabs = BuildPrefabs();
         foreach (var prefab in _prefabs)
         {
             var setup = new EnemySetup { name = prefab.name, spawnObjects = { new PrefabRef { Prefab = prefab } } };

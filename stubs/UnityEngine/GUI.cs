@@ -7,7 +7,7 @@ namespace UnityEngine
 {
     public static class GUI
     {
-        public struct Drawn { public string Kind; public string Text; public Rect Rect; public bool Enabled; }
+        public struct Drawn { public string Kind; public string Text; public Rect Rect; public bool Enabled; public Color Color; }
 
         // A queued click: the host's text and, once resolved, the button text and occurrence it clicks.
         private class Click { public string Query; public string Target; public int Occurrence; public bool Waits; public bool Done; }
@@ -34,8 +34,8 @@ namespace UnityEngine
         public static bool Button(Rect position, string text) => DoButton(position, text);
         public static bool Button(Rect position, string text, GUIStyle style) => DoButton(position, text);
 
-        // Nothing is drawn, so a texture leaves no trace.
-        public static void DrawTexture(Rect position, Texture image) { }
+        // Nothing is drawn; the texture's place and tint are recorded.
+        public static void DrawTexture(Rect position, Texture image) => Record("texture", "", position, enabled);
 
         public static Vector2 BeginScrollView(Rect position, Vector2 scrollPosition, Rect viewRect)
         {
@@ -78,7 +78,7 @@ namespace UnityEngine
             float cx = r.x + _origin.x + r.width / 2f, cy = r.y + _origin.y + r.height / 2f;
             float sx = matrix.m00 * cx + matrix.m01 * cy + matrix.m03;
             float sy = matrix.m10 * cx + matrix.m11 * cy + matrix.m13;
-            _current.Add(new Drawn { Kind = kind, Text = Strip(text), Rect = new Rect(sx - r.width / 2f, sy - r.height / 2f, r.width, r.height), Enabled = on });
+            _current.Add(new Drawn { Kind = kind, Text = Strip(text), Rect = new Rect(sx - r.width / 2f, sy - r.height / 2f, r.width, r.height), Enabled = on, Color = color });
         }
 
         internal static bool DoButton(Rect r, string text)

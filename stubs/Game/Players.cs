@@ -164,11 +164,11 @@ public class PlayerController : MonoBehaviour
             move += _force;
         }
         var pos = transform.position;
-        // Walls stop the walk; the impulse flies and falls back to the ground.
-        var step = move * dt;
-        if (step.sqrMagnitude > 0f && Physics.Raycast(pos + Vector3.up, step.normalized, step.magnitude + 0.3f)) step = Vector3.zero;
+        // Walls stop the walk and the push; an impulse flies and falls back to the ground.
         _velocity += Physics.gravity * dt;
-        pos += step + _velocity * dt;
+        var step = (move + new Vector3(_velocity.x, 0f, _velocity.z)) * dt;
+        if (step.sqrMagnitude > 0f && Physics.Raycast(pos + Vector3.up, step.normalized, step.magnitude + 0.3f)) step = Vector3.zero;
+        pos += step + new Vector3(0f, _velocity.y * dt, 0f);
         float ground = Physics.Raycast(pos + Vector3.up, Vector3.down, out var hit, 50f) ? hit.point.y : 0f;
         if (pos.y <= ground)
         {

@@ -144,6 +144,7 @@ namespace UnityEngine
             }
             if (type == typeof(Transform)) return transform;
             var c = AttachRaw(type);
+            if (c is Collider col) _ = col.PhysicsBounds;
             if (c is Behaviour b) b.Sync();
             return c;
         }

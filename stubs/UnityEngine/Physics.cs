@@ -27,6 +27,20 @@ namespace UnityEngine
             }
         }
 
+        // Physics sees the box where it stood at its frame's first query, or where it was added:
+        // like Unity, transform changes reach physics once per step, not at once.
+        [System.NonSerialized] internal int syncedFrame = -1;
+        [System.NonSerialized] internal Bounds syncedBounds;
+
+        internal Bounds PhysicsBounds
+        {
+            get
+            {
+                if (syncedFrame != Time.frameCount) { syncedFrame = Time.frameCount; syncedBounds = bounds; }
+                return syncedBounds;
+            }
+        }
+
         internal virtual Vector3 LocalCenter => Vector3.zero;
         internal virtual Vector3 LocalSize => Vector3.one;
     }
@@ -113,7 +127,7 @@ namespace UnityEngine
                 {
                     var h = new RaycastHit { collider = c as Collider };
                     if (h.collider != null && !c.destroyed && h.collider.enabled && (triggers || !h.collider.isTrigger)
-                        && Hit(h.collider.bounds, origin, d, maxDistance, ref h)) hits.Add(h);
+                        && Hit(h.collider.PhysicsBounds, origin, d, maxDistance, ref h)) hits.Add(h);
                 }
             }
             return hits.ToArray();

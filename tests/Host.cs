@@ -19,15 +19,18 @@ namespace HideAndSeekMonster.Tests
         private static StringWriter _log = new StringWriter();
 
         /// <summary>A fresh game: engine reset, the given config file text, the plug-in through the loader, the level.</summary>
-        public static void Start(string config = "")
+        public static void Start(string config = "", Action? network = null)
         {
             LevelLoader.Unload();
+            Photon.Pun.PhotonNetwork.Disconnect();
+            Photon.Pun.PhotonNetwork.NickName = "Player";
             EngineLoop.Reset();
             new Harmony(Plugin.Guid).UnpatchAll(Plugin.Guid);
             MonsterCatalog.Invalidate();
             Console.SetOut(_log = new StringWriter());
             Paths.ConfigPath = Directory.CreateTempSubdirectory("hnsm").FullName;
             if (config != "") File.WriteAllText(ConfigFile, config);
+            network?.Invoke();
             Chainloader.LoadPlugins(typeof(Plugin).Assembly);
             LevelLoader.Load();
             Frames(1);
@@ -42,6 +45,24 @@ namespace HideAndSeekMonster.Tests
         }
 
         public static void Seconds(float s) => Frames(Mathf.CeilToInt(s / Frame));
+
+        /// <summary>Runs frames in real time, as the other games do, until the condition holds (at most 20 s).</summary>
+        public static void Until(Func<bool> done, string what)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            while (!done())
+            {
+                Assert.True(clock.Elapsed.TotalSeconds < 20, "timed out waiting for: " + what);
+                Frames(1);
+                System.Threading.Thread.Sleep(33);
+            }
+        }
+
+        public static void RealSeconds(float s)
+        {
+            var clock = System.Diagnostics.Stopwatch.StartNew();
+            Until(() => clock.Elapsed.TotalSeconds >= s, s + " s");
+        }
 
         public static void Press(params Key[] keys)
         {

@@ -1875,7 +1875,7 @@ namespace HideAndSeekMonster
             GUI.color = new Color(1f, 0.25f, 0.2f);
             GUI.Label(new Rect(panel.x + pad, panel.y + 12 * u, w - 200 * u, 50 * u), "HIDE & SEEK · MONSTER", _mHead);
             GUI.color = Color.white;
-            if (GUI.Button(new Rect(panel.xMax - pad - 120 * u, panel.y + 18 * u, 120 * u, 38 * u), L.Close + "  (F8)", _chBtn))
+            if (GUI.Button(new Rect(panel.xMax - pad - 120 * u, panel.y + 18 * u, 120 * u, 38 * u), L.Close + "  (" + Plugin.MenuKey.Value + ")", _chBtn))
                 _menuOpen = false;
 
             var body = new Rect(panel.x + pad, panel.y + 74 * u, w - 2 * pad, h - 74 * u - pad);

@@ -69,6 +69,19 @@ namespace HideAndSeekMonster
     }
 
     /// <summary>
+    /// While the round makes the monster invincible, the seeker's own health takes no damage.
+    /// </summary>
+    [HarmonyPatch(typeof(PlayerHealth), "Hurt")]
+    internal static class SeekerInvinciblePatch
+    {
+        private static bool Prefix(PlayerHealth __instance)
+        {
+            var manager = HideAndSeekManager.Instance;
+            return manager == null || !manager.SeekerInvincibleThisRound || manager.Seeker == null || manager.Seeker.playerHealth != __instance;
+        }
+    }
+
+    /// <summary>
     /// All monsters of the game, with their own sounds.
     /// </summary>
     internal static class MonsterCatalog

@@ -96,7 +96,7 @@ namespace HideAndSeekMonster.Tests
             Press(Key.F8);
             Click(monster);
             Click("START ROUND");
-            Seconds(3.1f);
+            Seconds(3.5f);
         }
 
         public static PlayerAvatar Me => PlayerAvatar.instance;

@@ -74,13 +74,7 @@ namespace HideAndSeekMonster.Tests
             Host.TestRound("Bowtie");
             Assert.Contains("Last sound: generated growl (monster has no sounds)", Host.Screen);
             Assert.Contains("Model: game enemy", Host.Screen);
-            Host.Press(Key.F9);
-            Host.Press(Key.F9);
-            Host.Press(Key.F9);
-            Host.Press(Key.F9);
-            Host.Press(Key.F9);
-            Host.Press(Key.F9);
-            Host.Press(Key.F9);
+            for (int i = 0; i < 7; i++) Host.Press(Key.F9);
             Assert.Contains("Monster: Spewer  (8/8)", Host.Screen);
             Assert.Contains("Model: CUSTOM (fallback)", Host.Screen);
             Assert.True(MonsterVisual.Create(Host.Me, "Nobody", 1f).IsFallback);

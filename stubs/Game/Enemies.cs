@@ -18,7 +18,6 @@ public class EnemyDirector : MonoBehaviour
 
 public class EnemySetup
 {
-    public string name;
     public List<PrefabRef> spawnObjects = new List<PrefabRef>();
 }
 
@@ -56,17 +55,13 @@ public class EnemyParent : MonoBehaviour
 [RequireComponent(typeof(EnemyRigidbody))]
 public class Enemy : MonoBehaviour
 {
-    public EnemyParent enemyParent;
     public Sound roarSound;
     public Sound attackSound;
     public Sound idleSound;
 }
 
 [RequireComponent(typeof(Rigidbody))]
-public class EnemyRigidbody : MonoBehaviour
-{
-    public Rigidbody rb;
-}
+public class EnemyRigidbody : MonoBehaviour { }
 
 public class SemiLaser : MonoBehaviour
 {

@@ -35,7 +35,7 @@ public static class LevelLoader
         if (_prefabs == null || _prefabs[0] == null) _prefabs = BuildPrefabs();
         foreach (var prefab in _prefabs)
         {
-            var setup = new EnemySetup { name = prefab.name, spawnObjects = { new PrefabRef { Prefab = prefab } } };
+            var setup = new EnemySetup { spawnObjects = { new PrefabRef { Prefab = prefab } } };
             (director.enemiesDifficulty1.Count < 4 ? director.enemiesDifficulty1 : director.enemiesDifficulty2).Add(setup);
         }
         SpawnEnemy(director, "Huntsman", new Vector3(12f, 0f, 12f));
@@ -161,8 +161,7 @@ public static class LevelLoader
         var brain = new GameObject("Controller");
         brain.transform.SetParent(enable.transform, false);
         var enemy = brain.AddComponent<Enemy>();
-        enemy.enemyParent = parent;
-        brain.AddComponent<EnemyRigidbody>().rb = brain.GetComponent<Rigidbody>();
+        brain.AddComponent<EnemyRigidbody>();
         brain.AddComponent<BoxCollider>();
         brain.AddComponent<AudioSource>();
         string low = name.ToLowerInvariant();

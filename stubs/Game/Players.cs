@@ -184,8 +184,6 @@ public class PhysGrabber : MonoBehaviour
     public static PhysGrabber instance;
     public float grabDisableTimer;
 
-    public bool GrabBlocked => grabDisableTimer > 0f;
-
     private void Awake() { instance = this; }
 
     private void Update()

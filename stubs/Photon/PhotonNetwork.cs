@@ -15,7 +15,7 @@ namespace Photon.Pun
         static Session session;
         static bool hooked;
         static string nickName = "Player";
-        static readonly Player offline = new Player(1, nickName, true);
+        static readonly Player offline = new Player(1, nickName);
         static readonly List<object> targets = new List<object>();
 
         public static string NickName
@@ -121,7 +121,5 @@ namespace Photon.Pun
         public Player Owner => PhotonNetwork.CurrentRoom != null
             ? PhotonNetwork.CurrentRoom.GetPlayer(OwnerActorNr)
             : OwnerActorNr == 1 ? PhotonNetwork.LocalPlayer : null;
-
-        public bool IsMine => OwnerActorNr == PhotonNetwork.LocalPlayer.ActorNumber;
     }
 }

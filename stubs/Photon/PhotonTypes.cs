@@ -6,21 +6,19 @@ namespace Photon.Realtime
     // The room this process is in; changed only on the main thread.
     public class Room
     {
-        public string Name { get; }
         public Dictionary<int, Player> Players { get; } = new Dictionary<int, Player>();
-        public int PlayerCount => Players.Count;
         public int MasterClientId => 1;
 
-        internal Room(string name) { Name = name; }
+        internal Room() { }
 
         public Player GetPlayer(int actorNumber)
         {
             return Players.TryGetValue(actorNumber, out var p) ? p : null;
         }
 
-        internal void Add(int actor, string nick, bool local)
+        internal void Add(int actor, string nick)
         {
-            Players[actor] = new Player(actor, nick, local) { room = this };
+            Players[actor] = new Player(actor, nick) { room = this };
         }
 
         internal void Remove(int actor) { Players.Remove(actor); }
@@ -31,14 +29,12 @@ namespace Photon.Realtime
         internal Room room;
         public int ActorNumber { get; }
         public string NickName { get; set; }
-        public bool IsLocal { get; }
         public bool IsMasterClient => room != null && room.MasterClientId == ActorNumber;
 
-        internal Player(int actor, string nick, bool local)
+        internal Player(int actor, string nick)
         {
             ActorNumber = actor;
             NickName = nick;
-            IsLocal = local;
         }
     }
 
@@ -67,8 +63,7 @@ namespace ExitGames.Client.Photon
     // Everything goes over TCP, so unreliable sends arrive too.
     public struct SendOptions
     {
-        public bool Reliability;
-        public static readonly SendOptions SendReliable = new SendOptions { Reliability = true };
-        public static readonly SendOptions SendUnreliable = new SendOptions { Reliability = false };
+        public static readonly SendOptions SendReliable = new SendOptions();
+        public static readonly SendOptions SendUnreliable = new SendOptions();
     }
 }

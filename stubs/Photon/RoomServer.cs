@@ -74,8 +74,8 @@ namespace Photon.Pun
         {
             var s = new Session { LocalActor = 1, hostNick = nick, listener = new TcpListener(IPAddress.Loopback, port) };
             s.listener.Start();
-            s.Room = new Room("127.0.0.1:" + port);
-            s.Room.Add(1, nick, true);
+            s.Room = new Room();
+            s.Room.Add(1, nick);
             Run(s.AcceptLoop);
             return s;
         }
@@ -92,11 +92,11 @@ namespace Photon.Pun
                 throw new TimeoutException("The room master at " + host + ":" + port + " did not admit this player.");
             }
             link.Tcp.ReceiveTimeout = 0;
-            var s = new Session { master = link, LocalActor = r.ReadInt32(), Room = new Room(host + ":" + port) };
+            var s = new Session { master = link, LocalActor = r.ReadInt32(), Room = new Room() };
             for (int n = r.ReadInt32(); n > 0; n--)
             {
                 int a = r.ReadInt32();
-                s.Room.Add(a, r.ReadString(), a == s.LocalActor);
+                s.Room.Add(a, r.ReadString());
             }
             Run(s.ClientLoop);
             return s;
@@ -135,7 +135,7 @@ namespace Photon.Pun
                 {
                     int a = r.ReadInt32();
                     string nick = r.ReadString();
-                    Inbox.Enqueue(() => Room.Add(a, nick, false));
+                    Inbox.Enqueue(() => Room.Add(a, nick));
                 }
                 else if (kind == Left)
                 {
@@ -201,7 +201,7 @@ namespace Photon.Pun
                 }));
                 Broadcast(Frame(Joined, w => { w.Write(link.Actor); w.Write(link.Nick); }));
                 clients[link.Actor] = link;
-                Inbox.Enqueue(() => Room.Add(link.Actor, link.Nick, false));
+                Inbox.Enqueue(() => Room.Add(link.Actor, link.Nick));
             }
             while ((r = link.Receive()) != null)
             {

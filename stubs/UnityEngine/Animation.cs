@@ -4,7 +4,7 @@ using System;
 namespace UnityEngine
 {
     public enum AnimatorControllerParameterType { Float = 1, Int = 3, Bool = 4, Trigger = 9 }
-    public enum AnimatorCullingMode { AlwaysAnimate, CullUpdateTransforms, CullCompletely }
+    public enum AnimatorCullingMode { AlwaysAnimate }
 
     [Serializable]
     public class AnimatorControllerParameter
@@ -66,20 +66,11 @@ namespace UnityEngine
         private void Set(int hash, AnimatorControllerParameterType type, float v) { int i = Index(hash, type); if (i >= 0) _values[i] = v; }
         private float Get(int hash, AnimatorControllerParameterType type) { int i = Index(hash, type); return i >= 0 ? _values[i] : 0f; }
 
-        public void SetFloat(string name, float value) => SetFloat(StringToHash(name), value);
         public void SetFloat(int id, float value) => Set(id, AnimatorControllerParameterType.Float, value);
-        public void SetInteger(string name, int value) => SetInteger(StringToHash(name), value);
-        public void SetInteger(int id, int value) => Set(id, AnimatorControllerParameterType.Int, value);
-        public void SetBool(string name, bool value) => SetBool(StringToHash(name), value);
         public void SetBool(int id, bool value) => Set(id, AnimatorControllerParameterType.Bool, value ? 1f : 0f);
-        public void SetTrigger(string name) => SetTrigger(StringToHash(name));
         public void SetTrigger(int id) => Set(id, AnimatorControllerParameterType.Trigger, 1f);
-        public void ResetTrigger(string name) => ResetTrigger(StringToHash(name));
-        public void ResetTrigger(int id) => Set(id, AnimatorControllerParameterType.Trigger, 0f);
         public float GetFloat(string name) => GetFloat(StringToHash(name));
         public float GetFloat(int id) => Get(id, AnimatorControllerParameterType.Float);
-        public int GetInteger(string name) => GetInteger(StringToHash(name));
-        public int GetInteger(int id) => (int)Get(id, AnimatorControllerParameterType.Int);
         public bool GetBool(string name) => GetBool(StringToHash(name));
         public bool GetBool(int id) => Get(id, AnimatorControllerParameterType.Bool) != 0f;
 

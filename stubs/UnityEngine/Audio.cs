@@ -4,8 +4,8 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public enum AudioDataLoadState { Unloaded, Loading, Loaded, Failed }
-    public enum AudioRolloffMode { Logarithmic, Linear, Custom }
+    public enum AudioDataLoadState { Unloaded, Loaded }
+    public enum AudioRolloffMode { Logarithmic, Linear }
 
     public class AudioClip : Object
     {
@@ -39,8 +39,6 @@ namespace UnityEngine
     {
         // Stand-in only: every sound any source played, oldest first ("clip at (x, y, z)").
         public static readonly List<string> History = new List<string>();
-        // Stand-in only: clip names this source played, oldest first.
-        [NonSerialized] public readonly List<string> Played = new List<string>();
         [NonSerialized] private float _playingUntil = -1f;
         [NonSerialized] private bool _playingLoop;
 
@@ -60,8 +58,6 @@ namespace UnityEngine
             Record(clip);
         }
 
-        public void Stop() { _playingLoop = false; _playingUntil = -1f; }
-
         public void PlayOneShot(AudioClip clip, float volumeScale = 1f)
         {
             if (clip == null || !isActiveAndEnabled) return;
@@ -73,7 +69,6 @@ namespace UnityEngine
 
         private void Record(AudioClip c)
         {
-            Played.Add(c.name);
             History.Add(c.name + " at " + transform.position.ToString("F1", null));
         }
 

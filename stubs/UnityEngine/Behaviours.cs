@@ -100,8 +100,6 @@ namespace UnityEngine
             return co;
         }
 
-        public void StopCoroutine(Coroutine co) { if (co != null) { co.done = true; Routines.Remove(co); } }
-
         public void StopAllCoroutines()
         {
             for (int i = Routines.Count - 1; i >= 0; i--)

@@ -29,9 +29,7 @@ namespace UnityEngine
 
         public static IReadOnlyList<Drawn> LastPass => _last;
 
-        public static void Label(Rect position, string text) => Record("label", text, position, enabled);
         public static void Label(Rect position, string text, GUIStyle style) => Record("label", text, position, enabled);
-        public static bool Button(Rect position, string text) => DoButton(position, text);
         public static bool Button(Rect position, string text, GUIStyle style) => DoButton(position, text);
 
         // Nothing is drawn; the texture's place and tint are recorded.

@@ -15,7 +15,7 @@ namespace UnityEngine
     {
         // A layout group: its rect in the coordinates of the current clip, where the next control goes
         // along its axis (Cursor) and the largest size across it so far (Extent).
-        private class Group { public Rect Rect; public bool Horizontal, Clips; public float Cursor, Extent; }
+        private class Group { public Rect Rect; public bool Horizontal; public float Cursor, Extent; }
 
         private const float RowHeight = 22f, SliderHeight = 16f, CharWidth = 8f;
         private static readonly Stack<Group> _groups = new Stack<Group>();
@@ -34,14 +34,11 @@ namespace UnityEngine
 
         public static void Space(float pixels) => _top.Cursor += pixels;
 
-        // Nothing is known of what follows, so a flexible space takes no room.
-        public static void FlexibleSpace() { }
-
         public static void BeginArea(Rect screenRect)
         {
             // An area is a clip of its own: what it holds is placed from its top-left corner.
             GUI.PushOrigin(screenRect.x, screenRect.y);
-            Push(new Group { Rect = new Rect(0f, 0f, screenRect.width, screenRect.height), Clips = true });
+            Push(new Group { Rect = new Rect(0f, 0f, screenRect.width, screenRect.height) });
         }
 
         public static void EndArea()
@@ -68,7 +65,7 @@ namespace UnityEngine
             scrollPosition.y = Mathf.Max(0f, scrollPosition.y);
             var r = Slot(options, _top.Horizontal ? _top.Rect.height : Mathf.Max(0f, _top.Rect.height - _top.Cursor), false);
             GUI.PushOrigin(r.x - scrollPosition.x, r.y - scrollPosition.y);
-            Push(new Group { Rect = new Rect(0f, 0f, r.width, r.height), Clips = true });
+            Push(new Group { Rect = new Rect(0f, 0f, r.width, r.height) });
             return scrollPosition;
         }
 

@@ -1,9 +1,9 @@
 // Stand-in for Unity's IMGUI styles and skin: plain settings, nothing renders them.
 namespace UnityEngine
 {
-    public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
+    public enum TextAnchor { UpperLeft, UpperCenter, MiddleLeft, MiddleCenter, MiddleRight, LowerCenter, LowerRight }
 
-    public enum FontStyle { Normal, Bold, Italic, BoldAndItalic }
+    public enum FontStyle { Normal, Bold }
 
     public class GUIStyleState
     {
@@ -45,6 +45,5 @@ namespace UnityEngine
     {
         public GUIStyle label = new GUIStyle { richText = true, padding = new RectOffset(2, 2, 2, 2) };
         public GUIStyle button = new GUIStyle { alignment = TextAnchor.MiddleCenter, richText = true, padding = new RectOffset(6, 6, 3, 3), margin = new RectOffset(4, 4, 4, 4) };
-        public GUIStyle box = new GUIStyle { alignment = TextAnchor.UpperCenter, padding = new RectOffset(4, 4, 4, 4) };
     }
 }

@@ -40,7 +40,7 @@ namespace UnityEngine.InputSystem
         public ButtonControl middleButton { get; } = new ButtonControl("MMB");
     }
 
-    // Frame bookkeeping of the buttons: a press lasts the frame it is seen in, its release the next one.
+    // Frame bookkeeping of the buttons: a press lasts the frame it is seen in.
     internal static class InputState
     {
         private static readonly List<ButtonControl> _busy = new List<ButtonControl>();
@@ -51,15 +51,7 @@ namespace UnityEngine.InputSystem
             if (!_busy.Contains(c)) _busy.Add(c);
         }
 
-        internal static void EndFrame()
-        {
-            for (int i = _busy.Count - 1; i >= 0; i--)
-            {
-                var c = _busy[i];
-                c.State = c.State == ButtonControl.Pressed ? ButtonControl.Released : ButtonControl.Idle;
-                if (c.State == ButtonControl.Idle) _busy.RemoveAt(i);
-            }
-        }
+        internal static void EndFrame() => Reset();
 
         internal static void Reset()
         {
@@ -73,7 +65,7 @@ namespace UnityEngine.InputSystem.Controls
 {
     public class ButtonControl
     {
-        internal const int Idle = 0, Pressed = 1, Released = 2;
+        internal const int Idle = 0, Pressed = 1;
         internal int State;
         internal readonly string DisplayName;
 
@@ -81,7 +73,6 @@ namespace UnityEngine.InputSystem.Controls
 
         public bool isPressed => State == Pressed;
         public bool wasPressedThisFrame => State == Pressed;
-        public bool wasReleasedThisFrame => State == Released;
 
         // Host side: held down during the next frame, let go at its end.
         public void Press() => InputState.Press(this);
@@ -89,9 +80,7 @@ namespace UnityEngine.InputSystem.Controls
 
     public class KeyControl : ButtonControl
     {
-        internal readonly Key Key;
-
-        internal KeyControl(Key key) : base(DisplayOf(key)) { Key = key; }
+        internal KeyControl(Key key) : base(DisplayOf(key)) { }
 
         // "V", "F8", "1", "Enter", "Left Shift": digits lose their prefix, words are split.
         private static string DisplayOf(Key key)

@@ -7,10 +7,9 @@ namespace UnityEngine
 
     public struct RaycastHit
     {
-        public Vector3 point, normal;
+        public Vector3 point;
         public float distance;
         public Collider collider;
-        public Transform transform => collider != null ? collider.transform : null;
     }
 
     public class Collider : Component
@@ -55,25 +54,18 @@ namespace UnityEngine
     public class SphereCollider : Collider
     {
         public Vector3 center;
-        public float radius = 0.5f;
         internal override Vector3 LocalCenter => center;
     }
 
     public class CapsuleCollider : Collider
     {
         public Vector3 center;
-        public float radius = 0.5f, height = 2f;
         internal override Vector3 LocalCenter => center;
     }
 
     public class MeshCollider : Collider { }
 
-    public class Rigidbody : Component
-    {
-        public bool isKinematic, useGravity = true;
-        public Vector3 velocity;
-        public float mass = 1f;
-    }
+    public class Rigidbody : Component { }
 
     public static class Physics
     {
@@ -103,8 +95,6 @@ namespace UnityEngine
                 if (tmin > tmax) return false;
             }
             if (tmin < 0f || tmin > max || axis < 0) return false;
-            float n = -System.Math.Sign(Axis(d, axis));
-            hit.normal = new Vector3(axis == 0 ? n : 0f, axis == 1 ? n : 0f, axis == 2 ? n : 0f);
             hit.distance = tmin;
             hit.point = o + d * tmin;
             return true;

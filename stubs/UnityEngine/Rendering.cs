@@ -4,7 +4,7 @@ using UnityEngine.Rendering;
 
 namespace UnityEngine.Rendering
 {
-    public enum ShadowCastingMode { Off, On, TwoSided, ShadowsOnly }
+    public enum ShadowCastingMode { Off, On }
 }
 
 namespace UnityEngine
@@ -34,8 +34,6 @@ namespace UnityEngine
             }
             set { _material = value; _ownsMaterial = true; }
         }
-
-        public Material sharedMaterial { get => _material; set { _material = value; _ownsMaterial = false; } }
 
         // A clone gets its own copy of an owned material.
         internal override void OnCloned()
@@ -77,18 +75,12 @@ namespace UnityEngine
         }
     }
 
-    public class Mesh : Object { }
-
-    public class MeshFilter : Component
-    {
-        public Mesh sharedMesh;
-        public Mesh mesh { get => sharedMesh; set => sharedMesh = value; }
-    }
+    public class MeshFilter : Component { }
 
     public class LODGroup : Component { }
 
-    public enum LightType { Spot, Directional, Point, Area }
-    public enum LightShadows { None, Hard, Soft }
+    public enum LightType { Point }
+    public enum LightShadows { None }
 
     public class Light : Behaviour
     {
@@ -152,7 +144,6 @@ namespace UnityEngine
 
         // Out-of-range coordinates clamp to the edge.
         public void SetPixel(int x, int y, Color c) => _pixels[Index(x, y)] = c;
-        public Color GetPixel(int x, int y) => _pixels[Index(x, y)];
         public void Apply() { }
         private int Index(int x, int y) => Mathf.Clamp(y, 0, height - 1) * width + Mathf.Clamp(x, 0, width - 1);
     }
@@ -162,13 +153,12 @@ namespace UnityEngine
         public delegate void CameraCallback(Camera cam);
         public static CameraCallback onPreCull, onPostRender;
 
-        public float fieldOfView = 60f, nearClipPlane = 0.3f, farClipPlane = 1000f;
+        public float fieldOfView = 60f;
         public int pixelWidth => Screen.width;
         public int pixelHeight => Screen.height;
 
         // Enabled cameras on active objects, oldest first; main is the first tagged "MainCamera".
         public static Camera[] allCameras => FindObjectsOfType<Camera>().Where(c => c.isActiveAndEnabled).ToArray();
-        public static int allCamerasCount => allCameras.Length;
         public static Camera main => allCameras.FirstOrDefault(c => c.CompareTag("MainCamera"));
 
         // Perspective projection: pixels from the bottom-left, z = depth along the view direction.

@@ -72,12 +72,15 @@ while (true)
                 Frame();
                 break;
             case "click":
+                // One frame clicks, the next one shows what the click did.
                 GUI.QueueClick(line.Trim().Substring(6).Trim().Trim('"'));
                 Frame();
-                Console.WriteLine(GUI.LastClickResult);
+                Console.WriteLine(GUI.LastClickResult.Replace("\n", " / "));
+                Frame();
                 break;
             case "slide":
                 GUI.QueueSlide(string.Join(' ', words[1..^1]).Trim('"'), F(words[^1]));
+                Frame();
                 Frame();
                 break;
             case "walk": controller.Walk(new Vector3(F(words[1]), 0f, F(words[2])), F(words[3])); break;

@@ -112,7 +112,7 @@ while (true)
                 {
                     int visible = p.playerAvatarVisuals.meshParent.GetComponentsInChildren<Renderer>().Count(r => r.enabled);
                     var pos = p.transform.position;
-                    string local = p.isLocal ? $", energy {controller.EnergyCurrent:0}, grab {(PhysGrabber.instance.grabDisableTimer > 0f ? "blocked" : "free")}" : "";
+                    string local = p.isLocal ? $", energy {controller.EnergyCurrent:0}, grab {(PhysGrabber.instance.grabDisableTimer > 0f ? "blocked" : "free")}, cursor {(Cursor.lockState == CursorLockMode.Locked ? "locked" : "free")}" : "";
                     Console.WriteLine($"  {p.playerName}{(p.isLocal ? " (local)" : "")}: pos ({pos.x:0.0}, {pos.y:0.0}, {pos.z:0.0}), {(p.deadSet ? "dead" : "alive")}, health {p.playerHealth.health}, visible body renderers {visible}{local}");
                 }
                 break;

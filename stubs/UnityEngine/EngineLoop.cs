@@ -1,4 +1,4 @@
-// Stand-in for Unity's player loop (EngineLoop is stand-in only) and Time, Screen, Cursor, Debug, Application.
+// Stand-in for Unity's player loop (EngineLoop is stand-in only) and Time, Screen, Cursor, Debug.
 using System;
 using System.Collections.Generic;
 using System.Linq;

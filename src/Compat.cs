@@ -176,10 +176,10 @@ namespace HideAndSeekMonster
                 switch (member)
                 {
                     case FieldInfo f:
-                        f.SetValue(instance, Convert.ChangeType(value, f.FieldType));
+                        f.SetValue(instance, ConvertTo(value, f.FieldType));
                         return true;
                     case PropertyInfo p when p.CanWrite:
-                        p.SetValue(instance, Convert.ChangeType(value, p.PropertyType));
+                        p.SetValue(instance, ConvertTo(value, p.PropertyType));
                         return true;
                 }
             }
@@ -188,6 +188,13 @@ namespace HideAndSeekMonster
                 WarnOnce(type.FullName + ":" + name + "#set", "set " + name + " failed: " + ex.Message);
             }
             return false;
+        }
+
+        // A value that already fits is stored as is, and a number into an enum becomes that enum value.
+        private static object ConvertTo(object value, Type type)
+        {
+            if (type.IsInstanceOfType(value)) return value;
+            return type.IsEnum ? Enum.ToObject(type, value) : Convert.ChangeType(value, type);
         }
 
         /// <summary>Static member access (e.g. GameDirector.instance).</summary>

@@ -48,6 +48,10 @@ namespace HideAndSeekMonster
 
         public void Destroy()
         {
+            // The sphere's material is its own copy (made when the constructor set its colour),
+            // which destroying the object leaves behind.
+            var r = _visual != null ? _visual.GetComponent<Renderer>() : null;
+            if (r != null) Object.Destroy(r.sharedMaterial);
             if (_visual != null) Object.Destroy(_visual);
         }
     }
@@ -96,6 +100,13 @@ namespace HideAndSeekMonster
                     _r.material.color = new Color(_c0.r, _c0.g, _c0.b, _c0.a * (1f - a));
                 }
                 if (_t >= _life) Object.Destroy(gameObject);
+            }
+
+            // The effect's own materials are not destroyed with the object, so they go here.
+            private void OnDestroy()
+            {
+                if (_lr != null && _lr.sharedMaterial != null) Object.Destroy(_lr.sharedMaterial);
+                if (_r != null) Object.Destroy(_r.sharedMaterial);
             }
         }
 

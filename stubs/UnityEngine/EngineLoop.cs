@@ -111,7 +111,8 @@ namespace UnityEngine
         private static void DestroyObject(GameObject go)
         {
             foreach (var child in go.transform.children.ToArray()) DestroyObject(child.gameObject);
-            foreach (var c in go.comps.ToArray()) if (!(c is Transform)) DestroyComponent(c);
+            // Behaviours go first, so their OnDestroy still finds the object's other components, like in Unity.
+            foreach (var c in go.comps.OrderBy(c => c is Behaviour ? 0 : 1).ToArray()) if (!(c is Transform)) DestroyComponent(c);
             go.transform.SetParentRaw(null);
             go.transform.destroyed = true;
             go.destroyed = true;

@@ -35,6 +35,9 @@ namespace UnityEngine
             set { _material = value; _ownsMaterial = true; }
         }
 
+        // The material in use, without copying (null until one is set or read).
+        public Material sharedMaterial => _material;
+
         // A clone gets its own copy of an owned material.
         internal override void OnCloned()
         {

@@ -2,16 +2,11 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using System.Linq;
-using BepInEx;
-using BepInEx.Configuration;
-using BepInEx.Logging;
-using HarmonyLib;
 using ExitGames.Client.Photon;
 using Photon.Pun;
 using Photon.Realtime;
 using UnityEngine;
 using UnityEngine.InputSystem;
-using UnityEngine.InputSystem.Controls;
 
 namespace HideAndSeekMonster
 {
@@ -86,7 +81,7 @@ namespace HideAndSeekMonster
                 foreach (var d in AliveDummies())
                     if (FlatDistance(d.transform.position, roarPos) <= EchoRange) _echoTargets.Add(d.transform.position);
                 _echoUntil = Time.time + EchoTime;
-                Banner(_echoTargets.Count > 0 ? L.EchoFound(_echoTargets.Count) : L.EchoNothing, new Color(1f, LaserCharge, 0.3f), EchoTime);
+                Banner(_echoTargets.Count > 0 ? L.EchoFound(_echoTargets.Count) : L.EchoNothing, new Color(1f, 0.6f, 0.3f), EchoTime);
                 Plugin.Log.LogInfo($"[Monster] echo: {_echoTargets.Count} hider(s) within {EchoRange}m");
             }
             else
@@ -97,7 +92,7 @@ namespace HideAndSeekMonster
                 {
                     // The flash fades over 0.6s, because OnGUI divides the remaining time by the
                     // same constant.
-                    _flashUntil = Time.time + LaserCharge; // hiders feel the roar: short red flash
+                    _flashUntil = Time.time + FlashTime; // hiders feel the roar: short red flash
                     Banner(L.Echoed, new Color(1f, 0.5f, 0.3f), 2f);
                 }
             }
@@ -141,7 +136,7 @@ namespace HideAndSeekMonster
             var ab = CurrentAbility;
             if (ab == AbilityType.None)
             {
-                Banner(L.NoSpecial, Color.white, EchoTime);
+                Banner(L.NoSpecial, Color.white, 1.5f);
                 return;
             }
             // The cooldown starts at the press, on the seeker's client only. A press with no
@@ -171,8 +166,7 @@ namespace HideAndSeekMonster
             {
                 case AbilityType.Shot:
                 {
-                    float maxDist;
-                    var hit = RayToWall(origin, dir, 60f, out maxDist);
+                    var hit = RayToWall(origin, dir, 60f, out float maxDist);
                     Effects.Tracer(origin, hit, Abilities.UnityColor(ability), 0.07f, 0.35f);
                     if (_monster != null) _monster.PlayAttack();
                     // Every client draws the tracer, but only the host decides who is hit.
@@ -195,7 +189,7 @@ namespace HideAndSeekMonster
                     // Markers are drawn only for the seeker. Everyone else gets the short red
                     // flash.
                     if (mine) _revealUntil = Time.time + Abilities.Duration(ability);
-                    else _flashUntil = Time.time + LaserCharge; // hiders feel the scan
+                    else _flashUntil = Time.time + FlashTime; // hiders feel the scan
                     if (_monster != null) _monster.PlayRoar();
                     break;
                 case AbilityType.Throw:
@@ -207,7 +201,7 @@ namespace HideAndSeekMonster
                 case AbilityType.Shockwave:
                 {
                     var center = Seeker != null ? PlayerPos(Seeker) : origin;
-                    Effects.Shockwave(center + Vector3.up * 0.5f, 20f, Abilities.UnityColor(ability), LaserCharge);
+                    Effects.Shockwave(center + Vector3.up * 0.5f, 20f, Abilities.UnityColor(ability), 0.6f);
                     if (_monster != null) _monster.PlayRoar();
                     var lp = GameRefs.LocalAvatar;
                     // The effect ring is drawn with radius 20, but the stun reaches only alive
@@ -294,8 +288,8 @@ namespace HideAndSeekMonster
 
         private void HostShotHits(Vector3 origin, Vector3 dir, float maxDist)
         {
-            PlayerAvatar? hidVictim = null;
-            TestDummy? hidDummy = null;
+            PlayerAvatar? hitPlayer = null;
+            TestDummy? hitDummy = null;
             // Starting at the wall distance limits hits to targets in front of the wall. Each
             // closer candidate replaces the previous one, so at most one player or one dummy is
             // hit.
@@ -308,7 +302,7 @@ namespace HideAndSeekMonster
                 float along = Vector3.Dot(hp - origin, dir);
                 if (along < 0f || along > best) continue;
                 if (Vector3.Distance(origin + dir * along, hp) >= 0.7f) continue;
-                best = along; hidVictim = h; hidDummy = null;
+                best = along; hitPlayer = h; hitDummy = null;
             }
             foreach (var d in AliveDummies())
             {
@@ -316,13 +310,13 @@ namespace HideAndSeekMonster
                 float along = Vector3.Dot(dp - origin, dir);
                 if (along < 0f || along > best) continue;
                 if (Vector3.Distance(origin + dir * along, dp) >= 0.7f) continue;
-                best = along; hidDummy = d; hidVictim = null;
+                best = along; hitDummy = d; hitPlayer = null;
             }
-            if (hidVictim != null) HostKill(hidVictim);
-            if (hidDummy != null)
+            if (hitPlayer != null) HostKill(hitPlayer);
+            if (hitDummy != null)
             {
-                KillDummy(hidDummy, origin, "shot");
-                _lastAttackInfo = L.AbilityName(AbilityType.Shot) + ": " + hidDummy.DummyName;
+                KillDummy(hitDummy, origin, "shot");
+                _lastAttackInfo = L.AbilityName(AbilityType.Shot) + ": " + hitDummy.DummyName;
             }
         }
 
@@ -494,6 +488,7 @@ namespace HideAndSeekMonster
         private string _bannerText = "";
         private Color _bannerColor = Color.white;
         private float _bannerUntil;
+        private const float FlashTime = 0.6f;
         private float _flashUntil;
         private float _enemyTick;
 
@@ -546,7 +541,7 @@ namespace HideAndSeekMonster
         private void Update()
         {
             var kb = Keyboard.current;
-            if (kb != null && ((ButtonControl)kb[Plugin.MenuKey.Value]).wasPressedThisFrame)
+            if (kb != null && kb[Plugin.MenuKey.Value].wasPressedThisFrame)
                 _menuOpen = !_menuOpen;
             // The cursor is also freed while the seeker's monster choice screen is showing, not
             // only while the menu is open.
@@ -886,12 +881,12 @@ namespace HideAndSeekMonster
             foreach (var h in AliveHiders())
             {
                 var delta = PlayerPos(h) - pos;
-                var flat2 = new Vector3(delta.x, 0f, delta.z);
-                float dist = flat2.magnitude;
+                var flat = new Vector3(delta.x, 0f, delta.z);
+                float dist = flat.magnitude;
                 // Range is measured flat. Targets more than 2.5m above or below are skipped.
                 if (dist > _roundAttackRange || Mathf.Abs(delta.y) > 2.5f) continue;
                 // point-blank exception: within 1.2m the hit counts even if not in front
-                if (dist <= 1.2f || flat2.sqrMagnitude <= 0.001f || Vector3.Dot(flat2.normalized, forward) >= 0.35f)
+                if (dist <= 1.2f || flat.sqrMagnitude <= 0.001f || Vector3.Dot(flat.normalized, forward) >= 0.35f)
                     HostKill(h);
             }
             // Everything after this point is test-mode only: attack counting and dummies.
@@ -904,14 +899,14 @@ namespace HideAndSeekMonster
             foreach (var d in AliveDummies())
             {
                 var delta = d.transform.position - pos;
-                var flat2 = new Vector3(delta.x, 0f, delta.z);
-                float dist = flat2.magnitude;
-                float ang = flat2.sqrMagnitude > 0.001f ? Vector3.Angle(flat2, forward) : 0f;
+                var flat = new Vector3(delta.x, 0f, delta.z);
+                float dist = flat.magnitude;
+                float ang = flat.sqrMagnitude > 0.001f ? Vector3.Angle(flat, forward) : 0f;
                 // The nearest dummy is tracked even out of range so that a miss can report
                 // distance and angle.
                 if (dist < bestDist) { bestDist = dist; bestAngle = ang; best = d; }
                 if (dist > _roundAttackRange) continue;
-                if (dist <= 1.2f || flat2.sqrMagnitude <= 0.001f || Vector3.Dot(flat2.normalized, forward) >= 0.35f)
+                if (dist <= 1.2f || flat.sqrMagnitude <= 0.001f || Vector3.Dot(flat.normalized, forward) >= 0.35f)
                 { KillDummy(d, pos, "attack"); _lastAttackInfo = L.AttackHit(d.DummyName, dist); hitDummy = true; }
             }
             if (!hitDummy)
@@ -974,8 +969,8 @@ namespace HideAndSeekMonster
             }
             if (kb[Key.F10].wasPressedThisFrame && Seeker != null)
             {
-                var camv = GameRefs.ViewTransform(Seeker);
-                var fwd = camv != null ? camv.forward : Seeker.transform.forward;
+                var view = GameRefs.ViewTransform(Seeker);
+                var fwd = view != null ? view.forward : Seeker.transform.forward;
                 fwd.y = 0f;
                 if (fwd.sqrMagnitude < 0.001f) fwd = Seeker.transform.forward;
                 SpawnDummyAt(SeekerPosition() + fwd.normalized * 4f);
@@ -1007,7 +1002,7 @@ namespace HideAndSeekMonster
             if (_monster != null) _monster.Remove();
             _monster = MonsterVisual.Create(Seeker, name, _roundScale);
             _monsterName = _monster != null ? _monster.MonsterName : name;
-            Banner(_monsterName, new Color(1f, LaserCharge, 0.4f), EchoTime);
+            Banner(_monsterName, new Color(1f, 0.6f, 0.4f), 1.5f);
             if (_monster != null) _monster.PlayRoar();
         }
 
@@ -1525,7 +1520,7 @@ namespace HideAndSeekMonster
                 if (!imSeeker && Time.time < _flashUntil)
                 {
                     // Alpha falls from 0.35 to 0 over the 0.6s flash.
-                    GUI.color = new Color(0.8f, 0f, 0f, 0.35f * ((_flashUntil - Time.time) / LaserCharge));
+                    GUI.color = new Color(0.8f, 0f, 0f, 0.35f * ((_flashUntil - Time.time) / FlashTime));
                     GUI.DrawTexture(new Rect(0, 0, sw, sh), _white);
                 }
                 GUI.color = Color.white;
@@ -1731,11 +1726,11 @@ namespace HideAndSeekMonster
             GUI.EndScrollView();
 
             // preview panel right of the cards
-            var prev = new Rect(panel.x + previewW + pad * 0.5f, gridTop, w - previewW - pad * 1.5f, gridBottom - gridTop);
-            GUI.DrawTexture(prev, Tex(new Color(0.1f, 0.075f, 0.08f, 1f)));
+            var preview = new Rect(panel.x + previewW + pad * 0.5f, gridTop, w - previewW - pad * 1.5f, gridBottom - gridTop);
+            GUI.DrawTexture(preview, Tex(new Color(0.1f, 0.075f, 0.08f, 1f)));
             var cur = MonsterCatalog.Find(_monsterName);
-            float px = prev.x + 18 * u, pw = prev.width - 36 * u;
-            float py = prev.y + 16 * u;
+            float px = preview.x + 18 * u, pw = preview.width - 36 * u;
+            float py = preview.y + 16 * u;
             GUI.color = new Color(1f, 0.6f, 0.5f);
             GUI.Label(new Rect(px, py, pw, 26 * u), L.YouAre, _chBody);
             GUI.color = Color.white;
@@ -1748,11 +1743,11 @@ namespace HideAndSeekMonster
                 (cur != null ? $"• <color={Abilities.Color(cur.Ability)}><b>{BindName(_specialAction)}: ★ {Abilities.Name(cur.Ability)}</b>\n   {Abilities.Description(cur.Ability)}</color>\n" : "") +
                 $"• {BindName(_viewAction)}: {L.AbilityView}\n\n" +
                 $"<color=#bfb3b5>{L.ChoiceInfo}</color>";
-            GUI.Label(new Rect(px, py + 110 * u, pw, prev.height - 110 * u - 140 * u), controls, _chBody);
-            float by = prev.yMax - 128 * u;
-            if (GUI.Button(new Rect(px, by, pw, 52 * u), L.RandomMonster, _chBtn) && catalog.Count > 0)
+            GUI.Label(new Rect(px, py + 110 * u, pw, preview.height - 110 * u - 140 * u), controls, _chBody);
+            float buttonY = preview.yMax - 128 * u;
+            if (GUI.Button(new Rect(px, buttonY, pw, 52 * u), L.RandomMonster, _chBtn) && catalog.Count > 0)
                 Send(MsgChoose, catalog[UnityEngine.Random.Range(0, catalog.Count)].Name);
-            if (GUI.Button(new Rect(px, by + 62 * u, pw, 56 * u), L.Done + "  (Enter)", _chBtnMain))
+            if (GUI.Button(new Rect(px, buttonY + 62 * u, pw, 56 * u), L.Done + "  (Enter)", _chBtnMain))
                 _choiceOpen = false;
         }
 
@@ -1934,31 +1929,31 @@ namespace HideAndSeekMonster
             float pad = 14 * u;
             GUI.Label(new Rect(r.x + pad, r.y + 8 * u, r.width, 32 * u), "2 · " + L.ChooseMonster, _mSection);
             // toggle: seeker picks the monster during preparation
-            bool aim = Plugin.SeekerChoosesMonster.Value;
+            bool seekerChooses = Plugin.SeekerChoosesMonster.Value;
             var mode = new Rect(r.x + pad, r.y + 46 * u, r.width - 2 * pad, 40 * u);
-            if (GUI.Button(mode, (aim ? "<color=#7dff8a>[" + L.On + "]</color>  " : "<color=#a89a9c>[" + L.Off + "]</color>  ") + L.SeekerChooses, aim ? _pillOn : _pillOff))
-                Plugin.SeekerChoosesMonster.Value = !aim;
+            if (GUI.Button(mode, (seekerChooses ? "<color=#7dff8a>[" + L.On + "]</color>  " : "<color=#a89a9c>[" + L.Off + "]</color>  ") + L.SeekerChooses, seekerChooses ? _pillOn : _pillOff))
+                Plugin.SeekerChoosesMonster.Value = !seekerChooses;
             GUI.color = new Color(1f, 1f, 1f, 0.7f);
-            GUI.Label(new Rect(r.x + pad, mode.yMax + 4 * u, r.width - 2 * pad, 44 * u), aim ? L.StartMonsterHint : L.FixedMonsterHint, _mSmall);
+            GUI.Label(new Rect(r.x + pad, mode.yMax + 4 * u, r.width - 2 * pad, 44 * u), seekerChooses ? L.StartMonsterHint : L.FixedMonsterHint, _mSmall);
             GUI.color = Color.white;
 
             var catalog = MonsterCatalog.Entries;
-            var armed = new Rect(r.x + pad, mode.yMax + 54 * u, r.width - 2 * pad, r.yMax - mode.yMax - 62 * u);
+            var grid = new Rect(r.x + pad, mode.yMax + 54 * u, r.width - 2 * pad, r.yMax - mode.yMax - 62 * u);
             // card grid: Random first, then all monsters (abilities shown)
             int cols = 2;
             float gap = 8 * u, rowH = 58 * u;
             // The Random card takes slot 0, so monster i sits at catalog index i-1.
             int count = catalog.Count + 1;
-            var content = new Rect(0, 0, armed.width - 18 * u, Mathf.CeilToInt(count / (float)cols) * (rowH + gap));
-            _menuScrollMonster = GUI.BeginScrollView(armed, _menuScrollMonster, content);
-            float cardW = (armed.width - 18 * u - gap) / cols;
+            var content = new Rect(0, 0, grid.width - 18 * u, Mathf.CeilToInt(count / (float)cols) * (rowH + gap));
+            _menuScrollMonster = GUI.BeginScrollView(grid, _menuScrollMonster, content);
+            float cardW = (grid.width - 18 * u - gap) / cols;
             for (int i = 0; i < count; i++)
             {
-                var rr = new Rect((i % cols) * (cardW + gap), (i / cols) * (rowH + gap), cardW, rowH);
+                var card = new Rect((i % cols) * (cardW + gap), (i / cols) * (rowH + gap), cardW, rowH);
                 if (i == 0)
                 {
-                    string rlabel = $"<b>{L.Random}</b>\n<size={Mathf.RoundToInt(14 * u)}><color=#a89a9c>{L.RandomMonsterHint}</color></size>";
-                    if (GUI.Button(rr, rlabel, _selectedMonster == RandomMonster ? _cardSelStyle : _cardStyle))
+                    string randomLabel = $"<b>{L.Random}</b>\n<size={Mathf.RoundToInt(14 * u)}><color=#a89a9c>{L.RandomMonsterHint}</color></size>";
+                    if (GUI.Button(card, randomLabel, _selectedMonster == RandomMonster ? _cardSelStyle : _cardStyle))
                         _selectedMonster = RandomMonster;
                 }
                 else
@@ -1966,12 +1961,12 @@ namespace HideAndSeekMonster
                     var entry = catalog[i - 1];
                     var ab = entry.Ability;
                     string label = $"<b>{entry.Name}</b>\n<size={Mathf.RoundToInt(14 * u)}><color={Abilities.Color(ab)}>★ {Abilities.Name(ab)}</color></size>";
-                    if (GUI.Button(rr, label, _selectedMonster == entry.Name ? _cardSelStyle : _cardStyle))
+                    if (GUI.Button(card, label, _selectedMonster == entry.Name ? _cardSelStyle : _cardStyle))
                         _selectedMonster = entry.Name;
                 }
             }
             GUI.EndScrollView();
-            if (catalog.Count == 0) GUI.Label(new Rect(armed.x, armed.y + 70 * u, armed.width, 60 * u), L.NoMonsters, _mSmall);
+            if (catalog.Count == 0) GUI.Label(new Rect(grid.x, grid.y + 70 * u, grid.width, 60 * u), L.NoMonsters, _mSmall);
         }
 
         private void DrawRulesColumn(Rect r, float u)

@@ -5,7 +5,7 @@ using UnityEngine;
 namespace HideAndSeekMonster
 {
     /// <summary>
-    /// The monster a hider turns into, as seen by everybody. It follows the hider avatar
+    /// The monster the seeker turns into, as seen by everybody. It follows the seeker avatar
     /// (one monster per player; for remote players the original body is hidden).
     /// Visual: a stripped clone of a game enemy (so it is animated by the game's animators exactly
     /// like the real enemy) with every gameplay script, AI, collider, AudioSource and network sync
@@ -102,12 +102,12 @@ namespace HideAndSeekMonster
             if (size.y > 0.2f)
                 BodyHeight = size.y;
 
-            // diagnostics so a misconfigured prefab is obvious in the F3 overlay
+            // diagnostics so a misconfigured prefab is obvious in the test-mode overlay
             int renderers = _body.GetComponentsInChildren<Renderer>(true).Length;
             var paramsInfo = "none";
             if (_animator != null && _animator.runtimeAnimatorController != null)
                 paramsInfo = _animator.runtimeAnimatorController.name + " [" + string.Join(", ",
-                    System.Linq.Enumerable.Select(_animator.parameters, p => p.name + ":" + p.type)) + "]";
+                    _animator.parameters.Select(p => p.name + ":" + p.type)) + "]";
             else if (_animator != null)
                 paramsInfo = "no controller";
 
@@ -217,7 +217,7 @@ namespace HideAndSeekMonster
             // If no non-particle renderer is both enabled and active, every non-particle renderer
             // is switched on and its GameObject activated. Otherwise the enabled states are left
             // as they are.
-            bool hasLive = System.Linq.Enumerable.Any(container.GetComponentsInChildren<Renderer>(true),
+            bool hasLive = container.GetComponentsInChildren<Renderer>(true).Any(
                 r => r.enabled && r.gameObject.activeInHierarchy && !(r is ParticleSystemRenderer));
             foreach (var r in container.GetComponentsInChildren<Renderer>(true))
             {
@@ -508,7 +508,7 @@ namespace HideAndSeekMonster
             return _avatar.transform;
         }
 
-        /// <summary>Hides the original character body of the hider.</summary>
+        /// <summary>Hides the original character body of the seeker.</summary>
         private void HideOriginal()
         {
             // The local player's own body is never hidden, and for the local player the list of
@@ -578,8 +578,8 @@ namespace HideAndSeekMonster
                 if (needGround)
                 {
                     _regrounds++;
-                    // GroundBody only sees active renderers, so a body hidden by the Shadow
-                    // ability is switched on for the measurement and then restored.
+                    // GroundBody only sees active renderers, so a body hidden in first person is
+                    // switched on for the measurement and then restored.
                     bool bodyWasActive = _body.gameObject.activeSelf;
                     if (!bodyWasActive) _body.gameObject.SetActive(true);
                     var size = GroundBody();
@@ -721,12 +721,12 @@ namespace HideAndSeekMonster
             float lp = 0f;
             for (int i = 0; i < samples; i++)
             {
-                float tt = i / (float)sampleRate;
+                float t = i / (float)sampleRate;
                 // The envelope rises over the first 1/6 s and falls over the last 0.5 s. In
                 // between it is 1.
-                float env = Mathf.Clamp01(tt * 6f) * Mathf.Clamp01((1.4f - tt) * 2f);
+                float env = Mathf.Clamp01(t * 6f) * Mathf.Clamp01((1.4f - t) * 2f);
                 // Pitch wobbles around 70 Hz within a range of 30 to 110 Hz.
-                float f = 70f + 25f * Mathf.Sin(tt * 9f) + 15f * Mathf.Sin(tt * 23f);
+                float f = 70f + 25f * Mathf.Sin(t * 9f) + 15f * Mathf.Sin(t * 23f);
                 phase += 2f * Mathf.PI * f / sampleRate;
                 // This is a one-pole low-pass over white noise, which adds a rumble beneath the
                 // sawtooth.
@@ -851,7 +851,7 @@ namespace HideAndSeekMonster
             if (_lineLight != null) _lineLight.enabled = false;
         }
 
-        /// <summary>Hides or shows the monster's own body (used by the Shadow ability).</summary>
+        /// <summary>Hides or shows the monster's own body (the seeker sees it only in third person).</summary>
         public void SetBodyVisible(bool visible)
         {
             // The activeSelf check skips redundant SetActive calls, because this may be called

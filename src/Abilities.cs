@@ -1,3 +1,4 @@
+using System.Collections.Generic;
 using UnityEngine;
 
 namespace HideAndSeekMonster
@@ -12,8 +13,8 @@ namespace HideAndSeekMonster
         /// Keys must be lowercase, because For lowercases the name before lookup. Multi-word names
         /// must match exactly, spaces included.
         /// </summary>
-        private static readonly System.Collections.Generic.Dictionary<string, AbilityType> ByMonster =
-            new System.Collections.Generic.Dictionary<string, AbilityType>
+        private static readonly Dictionary<string, AbilityType> ByMonster =
+            new Dictionary<string, AbilityType>
         {
             { "clown", AbilityType.Laser },
             { "huntsman", AbilityType.Shot },

@@ -142,7 +142,7 @@ namespace HideAndSeekMonster
             if (director == null) return;
 
             var setups = new List<EnemySetup>();
-            void AddAll(List<EnemySetup> z) { if (z != null) setups.AddRange(z.Where(by => by != null)); }
+            void AddAll(List<EnemySetup> list) { if (list != null) setups.AddRange(list.Where(s => s != null)); }
             // A failure stops reading the remaining lists but keeps the setups already gathered.
             try
             {

@@ -172,7 +172,8 @@ namespace HideAndSeekMonster
             var member = FindMember(type, name);
             try
             {
-                // A missing member or a property without a setter returns false without a warning.
+                // A missing member (warned about once by FindMember) or a property without a setter
+                // returns false.
                 switch (member)
                 {
                     case FieldInfo f:
